@@ -167,7 +167,7 @@ namespace ObmeTix
                 Graphics t = Graphics.FromImage(b);
                 t.DrawImage(image, x, y, b.Width, b.Height);
                 
-                ev.Graphics.DrawImage(b, 0, 0);
+                ev.Graphics.DrawImage(b, ev.PageBounds);
                 ev.HasMorePages = false;
             });
             
