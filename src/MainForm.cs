@@ -108,7 +108,11 @@ namespace ObmeTix
             while (running) {
                 Payload payload;
                 if (queue.Count > 0 && queue.TryDequeue(out payload)) {
-                    printQueue(payload);
+                    try {
+                        printQueue(payload);
+                    } catch (Exception) {
+                        payload.session.Send(PayloadUtil.pack(-1, "error"));
+                    }
                 }
                 Thread.Sleep(10);
             }
@@ -133,7 +137,7 @@ namespace ObmeTix
             for (var i = 0; i < MainPrintDocument.DefaultPageSettings.PrinterSettings.PrinterResolutions.Count; i++) {
                 var resolution = MainPrintDocument.DefaultPageSettings.PrinterSettings.PrinterResolutions[i];
                 if (resolution.Kind == PrinterResolutionKind.High) {
-                    MainPrintDocument.DefaultPageSettings.PrinterSettings.DefaultPageSettings.PrinterResolution = resolution;
+                    MainPrintDocument.DefaultPageSettings.PrinterResolution = resolution;
                     break;
                 }
             }
@@ -147,7 +151,9 @@ namespace ObmeTix
             Image image = Image.FromStream(ms);
             
             this.Invoke(new Action(()=>{
+                var previous = PreviewPictureBox.BackgroundImage;
                 PreviewPictureBox.BackgroundImage = image;
+                if (previous != null) previous.Dispose();
             }));
             
             MainPrintDocument.PrintPage += new PrintPageEventHandler((object sender, PrintPageEventArgs ev) => {
@@ -168,6 +174,8 @@ namespace ObmeTix
                 t.DrawImage(image, x, y, b.Width, b.Height);
                 
                 ev.Graphics.DrawImage(b, ev.PageBounds);
+                t.Dispose();
+                b.Dispose();
                 ev.HasMorePages = false;
             });
             
@@ -270,6 +278,7 @@ namespace ObmeTix
             
             public bool setup() {
                 var serverConfig = new ServerConfig();
+                serverConfig.Ip = "127.0.0.1";
                 serverConfig.Port = WEB_SOCKET_PORT;
                 
                 serverConfig.ReceiveBufferSize = 10485760;

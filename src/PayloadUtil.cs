@@ -27,7 +27,7 @@ namespace ObmeTix
             Payload payload = new Payload();
             payload.success = false;
             
-            byte[] data = new UTF8Encoding().GetBytes(message);
+            byte[] data = Encoding.GetEncoding("ISO-8859-1").GetBytes(message);
 	
             int idx = 0;
             payload.version = data[idx++];
@@ -66,7 +66,7 @@ namespace ObmeTix
                 Array.Copy(NOTICE, 0, data, 3, NOTICE.Length);
             }
             
-            return new ASCIIEncoding().GetString(data);
+            return Encoding.GetEncoding("ISO-8859-1").GetString(data);
         }
     }
 }

@@ -9,6 +9,7 @@ namespace SuperSocket.SocketBase.Config
 {
     public class ServerConfig
     {
+        public string Ip { get; set; }
         public int Port { get; set; }
         public int ReceiveBufferSize { get; set; }
         public int MaxRequestLength { get; set; }

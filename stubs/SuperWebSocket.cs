@@ -1,6 +1,7 @@
 // Stand-in for SuperWebSocket, which NuGet does not serve: only the members ObmeTix calls,
 // handing the WebSocket work on to WebSocketSharp-netstandard.
 using System;
+using System.Net;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
 using WebSocketSharp;
@@ -23,7 +24,7 @@ namespace SuperWebSocket
 
         public bool Start()
         {
-            server = new WebSocketSharp.Server.WebSocketServer(config.Port);
+            server = new WebSocketSharp.Server.WebSocketServer(IPAddress.Parse(config.Ip), config.Port);
             server.AddWebSocketService<Behavior>("/", behavior => behavior.owner = this);
             try {
                 server.Start();
@@ -41,6 +42,8 @@ namespace SuperWebSocket
             public Behavior()
             {
                 session = new WebSocketSession(Send);
+                // no permessage-deflate: with it, Node.js's WebSocket client read each reply after the first as empty
+                IgnoreExtensions = true;
             }
 
             protected override void OnMessage(MessageEventArgs e)

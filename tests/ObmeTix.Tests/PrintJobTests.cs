@@ -78,19 +78,19 @@ namespace ObmeTix.Tests
 
             Assert.Equal(PayloadUtil.pack(0, "ok"), Send(Job(1, 80, 50, Png(40, 25))));
             Assert.Equal(new Size(40, 25), Ui.Call(form, () => Ui.Get<PictureBox>(form, "PreviewPictureBox").BackgroundImage.Size));
-            Assert.Equal(PayloadUtil.pack(0, "ok"), Send(Job(1, 300, 40, Png(30, 4))));
+            Assert.Equal(PayloadUtil.pack(0, "ok"), Send(Job(1, 210, 40, Png(30, 4))));
 
-            Ui.Until(() => Pdfs().Except(before).Count() == 2);
-            // 80 x 50 mm and 300 x 40 mm, at whole hundredths of an inch
-            Assert.Equal(new[] { "226x141", "850x113" }, Pdfs().Except(before).Select(PageSize));
+            Ui.Until(() => Pdfs().Except(before).Count(pdf => PageSize(pdf) != "x") == 2);
+            // 80 x 50 mm and 210 x 40 mm, at whole hundredths of an inch
+            Assert.Equal(new[] { "226x141", "594x113" }, Pdfs().Except(before).Select(PageSize));
         }
 
         [Fact]
-        public void PreviewOnlyNoPrinterAndABadVersionAreAnswered()
+        public void PreviewOnlyNoPrinterAndBadJobsAreAnswered()
         {
             Ui.Dir("[Global]\nNetworkNoticed=true\n");
             var form = Ui.Start();
-            var status = Ui.Get<Label>(form, "StatusLabel");
+            var status = Ui.Call(form, () => Ui.Get<Label>(form, "StatusLabel"));
             client.Connect();
 
             Assert.Equal(PayloadUtil.pack(-1, "no printer selected"), Send(Job(1, 80, 50, Png(8, 5))));
@@ -99,6 +99,10 @@ namespace ObmeTix.Tests
 
             Ui.Call(form, () => Ui.Get<ListBox>(form, "PrinterList").SelectedItem = "PDF");
             Ui.Click(form, "PrinterSetButton");
+            Assert.Equal("PDF", Ui.Call(form, () => Ui.Get<Label>(form, "PrinterLabel").Text));
+            // what can't be read as an image or printed is answered, and the jobs go on
+            Assert.Equal(PayloadUtil.pack(-1, "error"), Send(Job(1, 80, 50, new byte[] { 1, 2, 3 })));
+            Assert.Equal(PayloadUtil.pack(-1, "error"), Send(Job(1, 80, 0, Png(8, 5))));
             Ui.Call(form, () => Ui.Get<CheckBox>(form, "PreviewOnlyChechBox").Checked = true);
             var before = Pdfs();
             Assert.Equal(PayloadUtil.pack(0, "ok"), Send(Job(1, 80, 50, Png(8, 5))));
@@ -112,9 +116,9 @@ namespace ObmeTix.Tests
         public void PayloadParseAndPackFollowTheVersion1Format()
         {
             var image = Png(2, 2);
-            var payload = PayloadUtil.parse(Job(1, 300, 40, image));
+            var payload = PayloadUtil.parse(Job(1, 210, 297, image));
             Assert.True(payload.success);
-            Assert.Equal(new object[] { 1, 7, "job", 300, 40 }, new object[] { payload.version, payload.code, payload.msg, payload.width, payload.height });
+            Assert.Equal(new object[] { 1, 7, "job", 210, 297 }, new object[] { payload.version, payload.code, payload.msg, payload.width, payload.height });
             Assert.Equal(image, payload.image);
 
             Assert.Null(PayloadUtil.parse("\u0001\u0000\u0000\u0001\u0000\u0001\u0000" + Convert.ToBase64String(image)).msg);

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using WebSocketSharp;
 using Xunit;
@@ -28,6 +31,10 @@ namespace ObmeTix.Tests
                 client.Connect();
                 Assert.True(client.IsAlive);
             }
+            // only this machine reaches the service, not its network addresses
+            foreach (var address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(address, 8877));
 
             // a later start gives no notice; this one finds the port taken
             var second = Ui.Start();
