@@ -219,16 +219,10 @@ namespace ObmeTix
         
         private void setStatus(string status) {
         
-            Action f = null;
-            var label =  StatusLabel;
-            
-            if (label.InvokeRequired) {
-                if (f == null) {
-                    f = () => { label.Text = status; };
-                }
-                this.Invoke(f);
+            if (StatusLabel.InvokeRequired) {
+                this.Invoke(new Action(() => { StatusLabel.Text = status; }));
             } else {
-                label.Text = status;
+                StatusLabel.Text = status;
             }
         }
         
