@@ -98,8 +98,7 @@ namespace ObmeTix
             
             var lastPinter = ini.ReadValue("Default", "Printer");
             if (lastPinter != null && PrinterList.Items.Contains(lastPinter)) {
-                var index = PrinterList.Items.IndexOf(lastPinter);
-                PrinterList.SelectedIndex = index;
+                PrinterList.SelectedIndex = PrinterList.Items.IndexOf(lastPinter);
                 setCurrentPrinter(lastPinter);
             }
         }
@@ -128,8 +127,7 @@ namespace ObmeTix
             
             
             PrintDocument MainPrintDocument = new PrintDocument();
-            var c = new StandardPrintController();
-            MainPrintDocument.PrintController = c;
+            MainPrintDocument.PrintController = new StandardPrintController();
             
 
             MainPrintDocument.DefaultPageSettings.PrinterSettings.PrinterName = currentPrinter;
@@ -162,16 +160,13 @@ namespace ObmeTix
                 int w = convert_MM_to_Px_for_X(ev.Graphics, payload.width);
                 int h = convert_MM_to_Px_for_Y(ev.Graphics, payload.height);
                 
-                int x = 0;
-                int y = 0;
-                
                 ev.Graphics.InterpolationMode=InterpolationMode.High;
                 ev.Graphics.SmoothingMode=SmoothingMode.HighQuality;
                 
                 Bitmap b = new Bitmap(w, h);
                 b.SetResolution(ev.Graphics.DpiX, ev.Graphics.DpiY);
                 Graphics t = Graphics.FromImage(b);
-                t.DrawImage(image, x, y, b.Width, b.Height);
+                t.DrawImage(image, 0, 0, b.Width, b.Height);
                 
                 ev.Graphics.DrawImage(b, ev.PageBounds);
                 t.Dispose();
@@ -185,11 +180,9 @@ namespace ObmeTix
             } else {
                 setStatus(STATUS_PRINTING);
                 
-                Action f = () => {
+                this.Invoke(new Action(() => {
                     MainPrintDocument.Print();
-                };
-                
-                this.Invoke(f);
+                }));
                 
                 setStatus(STATUS_WAIT_PRINT);
             }
@@ -284,8 +277,7 @@ namespace ObmeTix
             }
 
             public bool start() {
-                var result = appServer.Start();
-                return result;
+                return appServer.Start();
             }
             
 
