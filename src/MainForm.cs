@@ -37,7 +37,7 @@ namespace ObmeTix
         private const string STATUS_DISCONNECTED    = "连接断开";
         private const string STATUS_PRINTING        = "正在打印";
         private const string STATUS_WAIT_PRINT      = "等待打印";
-        private const string STATUS_RECIEVE_DATA    = "接收数据";
+        private const string STATUS_RECEIVE_DATA    = "接收数据";
         private const string STATUS_NO_PRINTER      = "没有选择打印机";
         private const string STATUS_PREVIEWING      = "预览";
         
@@ -96,10 +96,10 @@ namespace ObmeTix
             queueThread = new Thread(queueThreadRun);
             queueThread.Start();
             
-            var lastPinter = ini.ReadValue("Default", "Printer");
-            if (lastPinter != null && PrinterList.Items.Contains(lastPinter)) {
-                PrinterList.SelectedIndex = PrinterList.Items.IndexOf(lastPinter);
-                setCurrentPrinter(lastPinter);
+            var lastPrinter = ini.ReadValue("Default", "Printer");
+            if (lastPrinter != null && PrinterList.Items.Contains(lastPrinter)) {
+                PrinterList.SelectedIndex = PrinterList.Items.IndexOf(lastPrinter);
+                setCurrentPrinter(lastPrinter);
             }
         }
         
@@ -174,7 +174,7 @@ namespace ObmeTix
                 ev.HasMorePages = false;
             });
             
-            if (PreviewOnlyChechBox.Checked) {
+            if (PreviewOnlyCheckBox.Checked) {
                 MainPrintPreviewDialog.Document = MainPrintDocument;
                 setStatus(STATUS_PREVIEWING);
             } else {
@@ -282,7 +282,7 @@ namespace ObmeTix
             
 
             private void newMessageReceived(WebSocketSession session, string message) {
-                context.setStatus(MainForm.STATUS_RECIEVE_DATA);
+                context.setStatus(MainForm.STATUS_RECEIVE_DATA);
                 var payload = PayloadUtil.parse(message);
                 if (payload.success) {
                     payload.session = session;
@@ -305,7 +305,7 @@ namespace ObmeTix
             this.MainPrintPreviewDialog = new System.Windows.Forms.PrintPreviewDialog();
             this.MainPrintDialog = new System.Windows.Forms.PrintDialog();
             this.PreviewPictureBox = new System.Windows.Forms.PictureBox();
-            this.PreviewOnlyChechBox = new System.Windows.Forms.CheckBox();
+            this.PreviewOnlyCheckBox = new System.Windows.Forms.CheckBox();
             this.MainPrintSettingButton = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.PreviewPictureBox)).BeginInit();
             this.SuspendLayout();
@@ -382,15 +382,15 @@ namespace ObmeTix
             this.PreviewPictureBox.TabIndex = 9;
             this.PreviewPictureBox.TabStop = false;
             // 
-            // PreviewOnlyChechBox
+            // PreviewOnlyCheckBox
             // 
-            this.PreviewOnlyChechBox.AutoSize = true;
-            this.PreviewOnlyChechBox.Location = new System.Drawing.Point(17, 236);
-            this.PreviewOnlyChechBox.Name = "PreviewOnlyChechBox";
-            this.PreviewOnlyChechBox.Size = new System.Drawing.Size(120, 16);
-            this.PreviewOnlyChechBox.TabIndex = 10;
-            this.PreviewOnlyChechBox.Text = "只显示预览不打印";
-            this.PreviewOnlyChechBox.UseVisualStyleBackColor = true;
+            this.PreviewOnlyCheckBox.AutoSize = true;
+            this.PreviewOnlyCheckBox.Location = new System.Drawing.Point(17, 236);
+            this.PreviewOnlyCheckBox.Name = "PreviewOnlyCheckBox";
+            this.PreviewOnlyCheckBox.Size = new System.Drawing.Size(120, 16);
+            this.PreviewOnlyCheckBox.TabIndex = 10;
+            this.PreviewOnlyCheckBox.Text = "只显示预览不打印";
+            this.PreviewOnlyCheckBox.UseVisualStyleBackColor = true;
             // 
             // MainPrintSettingButton
             // 
@@ -408,7 +408,7 @@ namespace ObmeTix
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(328, 269);
             this.Controls.Add(this.MainPrintSettingButton);
-            this.Controls.Add(this.PreviewOnlyChechBox);
+            this.Controls.Add(this.PreviewOnlyCheckBox);
             this.Controls.Add(this.PreviewPictureBox);
             this.Controls.Add(this.StatusLabel);
             this.Controls.Add(this.PrinterLabel);
@@ -439,7 +439,7 @@ namespace ObmeTix
         private System.Windows.Forms.PrintPreviewDialog MainPrintPreviewDialog;
         private System.Windows.Forms.PrintDialog MainPrintDialog;
         private System.Windows.Forms.PictureBox PreviewPictureBox;
-        private System.Windows.Forms.CheckBox PreviewOnlyChechBox;
+        private System.Windows.Forms.CheckBox PreviewOnlyCheckBox;
         private System.Windows.Forms.Button MainPrintSettingButton;
         
 

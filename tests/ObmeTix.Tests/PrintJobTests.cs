@@ -103,7 +103,7 @@ namespace ObmeTix.Tests
             // what can't be read as an image or printed is answered, and the jobs go on
             Assert.Equal(PayloadUtil.pack(-1, "error"), Send(Job(1, 80, 50, new byte[] { 1, 2, 3 })));
             Assert.Equal(PayloadUtil.pack(-1, "error"), Send(Job(1, 80, 0, Png(8, 5))));
-            Ui.Call(form, () => Ui.Get<CheckBox>(form, "PreviewOnlyChechBox").Checked = true);
+            Ui.Call(form, () => Ui.Get<CheckBox>(form, "PreviewOnlyCheckBox").Checked = true);
             var before = Pdfs();
             Assert.Equal(PayloadUtil.pack(0, "ok"), Send(Job(1, 80, 50, Png(8, 5))));
             Assert.Equal("预览", Ui.Call(form, () => status.Text));
